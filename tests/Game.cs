@@ -1,0 +1,97 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+// The forms under test share one display connection, so no two tests run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Helpers for the tests: the build folder, a fresh game folder, a bounded program run, and
+/// access to the forms' private controls.
+/// </summary>
+static class Game
+{
+    public static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../bin"));
+    public const string Client = "R2 - PriviVex.exe";
+
+    public static string NewFolder()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    /// <summary>
+    /// Runs a program of the build folder under Mono and returns its exit code. A program still
+    /// running after the timeout (a message box waits for ever here) is killed, and -1 returned.
+    /// </summary>
+    public static int Run(string exe, string arguments, string directory, int seconds = 120)
+    {
+        var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, exe) + "\" " + arguments) { WorkingDirectory = directory, UseShellExecute = false };
+        using (var process = Process.Start(info))
+        {
+            if (process.WaitForExit(seconds * 1000)) return process.ExitCode;
+            process.Kill();
+            return -1;
+        }
+    }
+
+    /// <summary>
+    /// A started program writes its file a moment later: waits up to 20 seconds for it.
+    /// </summary>
+    public static string WaitForText(string path)
+    {
+        for (int i = 0; i < 200 && !File.Exists(path); i++) System.Threading.Thread.Sleep(100);
+        System.Threading.Thread.Sleep(100);
+        return File.ReadAllText(path);
+    }
+
+    public static T Field<T>(object owner, string name)
+    {
+        return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
+    }
+
+    public static object Call(object owner, string name, params object[] arguments)
+    {
+        return owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(owner, arguments);
+    }
+
+    public static Button FindButton(Control root, string text)
+    {
+        foreach (Control child in root.Controls)
+        {
+            if (child is Button && child.Text == text) return (Button)child;
+            var found = FindButton(child, text);
+            if (found != null) return found;
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Closes every message box that opens while action runs and returns their texts, so that a
+    /// test sees what a player would be shown.
+    /// </summary>
+    public static string[] AnswerBoxes(Action action, Form except)
+    {
+        var texts = new System.Collections.Generic.List<string>();
+        using (var timer = new Timer { Interval = 200 })
+        {
+            timer.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != except).ToArray())
+                {
+                    // Mono draws the message itself, so it is read from the box's own fields.
+                    texts.Add(string.Join(" ", box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Select(f => f.GetValue(box)).OfType<string>()));
+                    box.Close();
+                }
+            };
+            timer.Start();
+            action();
+        }
+        return texts.ToArray();
+    }
+}
