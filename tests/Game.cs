@@ -15,7 +15,8 @@ using Xunit;
 /// </summary>
 static class Game
 {
-    public static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../bin"));
+    public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+    public static readonly string Bin = Path.Combine(Repo, "bin");
     public const string Client = "R2 - PriviVex.exe";
 
     public static string NewFolder()
@@ -29,15 +30,64 @@ static class Game
     /// Runs a program of the build folder under Mono and returns its exit code. A program still
     /// running after the timeout (a message box waits for ever here) is killed, and -1 returned.
     /// </summary>
-    public static int Run(string exe, string arguments, string directory, int seconds = 120)
+    public static int Run(string exe, string arguments, string directory, int seconds = 120, string dataHome = null)
     {
         var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, exe) + "\" " + arguments) { WorkingDirectory = directory, UseShellExecute = false };
+        return Wait(info, seconds, dataHome);
+    }
+
+    /// <summary>
+    /// A dataHome given keeps the program's per-user files (the patcher's language and start-up
+    /// log) in that folder.
+    /// </summary>
+    public static int Wait(ProcessStartInfo info, int seconds, string dataHome = null)
+    {
+        if (dataHome != null) info.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
         using (var process = Process.Start(info))
         {
             if (process.WaitForExit(seconds * 1000)) return process.ExitCode;
             process.Kill();
             return -1;
         }
+    }
+
+    /// <summary>
+    /// Runs the patch server stand-in's script with the arguments.
+    /// </summary>
+    public static void Server(string arguments)
+    {
+        var info = new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "stubs", "patch-server.sh") + "\" " + arguments) { UseShellExecute = false };
+        Assert.Equal(0, Wait(info, 60));
+    }
+
+    /// <summary>
+    /// Ends every process that runs from the folder: the programs under Mono and the client.
+    /// </summary>
+    public static void KillIn(string folder)
+    {
+        foreach (var process in Process.GetProcesses())
+        {
+            try
+            {
+                string line = File.ReadAllText("/proc/" + process.Id + "/cmdline").Replace('\0', ' ');
+                if (line.Contains(folder)) process.Kill();
+            }
+            catch (Exception) { }
+        }
+    }
+
+    /// <summary>
+    /// Runs the message loop, as the program's own would, until done holds or the time is up.
+    /// </summary>
+    public static bool Pump(Func<bool> done, int seconds = 60)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done() && DateTime.UtcNow < until)
+        {
+            Application.DoEvents();
+            System.Threading.Thread.Sleep(20);
+        }
+        return done();
     }
 
     /// <summary>

@@ -230,11 +230,11 @@ namespace Patcher
                             Networking.CheckNetwork();
                             return;
                         case "folder": Open(Globals.BaseDirectory); return;
-                        case "news": Open("https://portal.example/?p=gallery#r2-patch-20261007"); return;
-                        case "help": Open("https://portal.example/?p=support"); return;
-                        case "discord": Open("https://discord.gg/INVITE_CODE"); return;
-                        case "account": Open("https://portal.example/?p=login"); return;
-                        case "register": Open("https://portal.example/?p=register"); return;
+                        case "news": Open(Globals.NewsURL); return;
+                        case "help": Open(Globals.SupportURL); return;
+                        case "discord": Open(Globals.DiscordURL); return;
+                        case "account": Open(Globals.AccountURL); return;
+                        case "register": Open(Globals.RegisterURL); return;
                     }
                     return;
             }

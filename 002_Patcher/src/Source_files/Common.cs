@@ -132,7 +132,7 @@ namespace Patcher.Source_files
             // Each segment is escaped on its own, so slashes stay separators while spaces, '#' and
             // '?' get percent-encoded.
             string escaped = string.Join("/", segments.Split('/').Select(Uri.EscapeDataString));
-            var baseUri = new Uri("https://patch-server.example/patch/", UriKind.Absolute);
+            var baseUri = new Uri(Globals.PatchServerURL, UriKind.Absolute);
             var uri = new Uri(baseUri, escaped);
             // The scheme and host are checked again on the combined URI, not only on the base.
             if (!string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) ||
