@@ -113,7 +113,7 @@ public class PatchTests : IDisposable
         string path = Path.Combine(Globals.BaseDirectory, "slow", "big.bin");
         using (var form = StartPatcher())
         {
-            Assert.Empty(Game.AnswerBoxes(() =>
+            var boxes = Game.AnswerBoxes(() =>
             {
                 Assert.True(Game.Pump(() => form.DownloadedValue.Text != "—" && FileDownloader.CanTogglePause, 30));
                 Assert.NotEqual("—", form.SpeedValue.Text);
@@ -125,10 +125,14 @@ public class PatchTests : IDisposable
                 Assert.InRange(partial, 1, big.Length - 1);
                 Game.Pump(() => false, 1);
                 Assert.Equal(partial, new FileInfo(path + ".download").Length);
+                // Closing asks first while the download is unfinished; the box is not answered Yes.
+                form.Close();
+                Assert.False(form.IsDisposed);
                 form.Activate("pause");
                 Assert.True(Ends(form, "DOWNLOADCOMPLETE", 30));
                 Assert.Contains("big.bin HTTP/1.1 206 bytes=" + partial + "-", File.ReadAllText(Log));
-            }, form));
+            }, form);
+            Assert.Contains(form.View.Theme.T("close_confirm"), boxes.Single());
         }
         Assert.Equal(Sha256(big), Sha256(File.ReadAllBytes(path)));
     }
