@@ -105,11 +105,6 @@ static class Game
         return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
     }
 
-    public static object Call(object owner, string name, params object[] arguments)
-    {
-        return owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(owner, arguments);
-    }
-
     public static Button FindButton(Control root, string text)
     {
         foreach (Control child in root.Controls)

@@ -17,7 +17,7 @@ using Xunit;
 /// </summary>
 public class PatchTests : IDisposable
 {
-    static readonly string Log = "/tmp/patch-server/access.log";
+    internal static readonly string Log = "/tmp/patch-server/access.log";
     static readonly string Local = Path.Combine(Globals.BaseDirectory, "patch-test");
     static readonly Random random = new Random();
 

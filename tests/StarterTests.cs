@@ -102,7 +102,7 @@ public class StarterTests
     public void RunningGameSkipsPatchingAndOffersStart()
     {
         PatchTests.Publish(new Dictionary<string, byte[]>());
-        File.WriteAllText("/tmp/patch-server/access.log", "");
+        File.WriteAllText(PatchTests.Log, "");
         using (Process.Start(new ProcessStartInfo(Client) { UseShellExecute = false, WorkingDirectory = Game.NewFolder() }))
         {
             try
@@ -113,7 +113,7 @@ public class StarterTests
                     Assert.True(PatchTests.Ends(form, "GAME_RUNNING", 10));
                     Assert.True(form.View.EnabledAction("start"));
                     Game.Pump(() => false, 2);
-                    Assert.DoesNotContain(Globals.PatchlistName, File.ReadAllText("/tmp/patch-server/access.log"));
+                    Assert.DoesNotContain(Globals.PatchlistName, File.ReadAllText(PatchTests.Log));
                 }
             }
             finally { EndClients(); }
