@@ -157,7 +157,9 @@ internal class R2Config : Form {
         // A missing file reads as "hu", and an unknown code selects the first language.
         var loca=Path.Combine(root,"loca.cfg");var locale=File.Exists(loca)?File.ReadAllText(loca).Trim().Split(' ').Last():"hu";var index=Array.FindIndex(languages,s=>s.EndsWith("|"+locale));language.SelectedIndex=Math.Max(0,index);
         Field(l1,"Játék nyelve","Game language",language,"A megfelelő kódlapot is menti. A szerver questfordításai külön kezelendők.","Saves the matching code page. Server quest translations are a separate system.");
-        var stats=TextLabel("Legutóbbi kliensmérés","Latest client measurement",15,gold);stats.Width=725;l1.Controls.Add(stats);performance=TextLabel("","",10,ink);performance.Width=725;performance.Height=190;l1.Controls.Add(performance);
+        // The measurement text comes from syserr.txt in both languages, so it is not retexted:
+        // a language switch would otherwise empty it.
+        var stats=TextLabel("Legutóbbi kliensmérés","Latest client measurement",15,gold);stats.Width=725;l1.Controls.Add(stats);performance=TextLabel("","",10,ink);translations.Remove(performance);performance.Width=725;performance.Height=190;l1.Controls.Add(performance);
         string stat="Mérés frissítése",statEn="Refresh measurement";Button refreshStats=Button(stat,statEn,delegate{ReadStats();});refreshStats.Width=250;l1.Controls.Add(refreshStats);
         var note=TextLabel("A konfiguráló nem mér háttérben és nem indít benchmarkot.\nA kliens a syserr.txt fájlba írja a tényleges FPS- és renderadatokat.\nAz effektek összevont rajzolása nem csökkenti a részecskeszámot.","The configurator does not run a background benchmark.\nThe client records real FPS and rendering statistics in syserr.txt.\nBatched rendering does not reduce particle counts.",10,muted);note.Width=725;note.Height=98;note.Margin=new Padding(0,20,0,0);l1.Controls.Add(note);
         // loading is cleared before this call so the chained PopulateRefresh and UpdateSummary

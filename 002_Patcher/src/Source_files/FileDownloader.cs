@@ -18,6 +18,11 @@ namespace Patcher.Source_files
         static readonly Stopwatch clock = new Stopwatch();
         static int currentIndex;
         static long completedDownloadBytes;
+        /// <summary>
+        /// The length the partial file had when ResumeDownload started on it, so the speed counts
+        /// only the bytes of this session.
+        /// </summary>
+        static long resumedBytes;
         static BackgroundWorker worker;
         /// <summary>
         /// Guards request, because the UI thread aborts it while the worker thread swaps it.
@@ -113,7 +118,7 @@ namespace Patcher.Source_files
                 // Globals.CompleteSize plus files finished in this run plus the bytes of the
                 // current file.
                 long totalDownloadedBytes = Globals.CompleteSize + completedDownloadBytes + bytesThisFile;
-                double currentSpeed = bytesThisFile / Math.Max(0.01, clock.Elapsed.TotalSeconds) / 1024.0;
+                double currentSpeed = (bytesThisFile - resumedBytes) / Math.Max(0.01, clock.Elapsed.TotalSeconds) / 1024.0;
                 Common.ChangeStatus("DOWNLOADFILE", currentFile.RelativeName,
                     Computer.ComputeDownloadSize(bytesThisFile).ToString("0.00") + " MB ",
                     Computer.ComputeDownloadSize(currentFile.Size).ToString("0.00") + " MB");
@@ -136,10 +141,11 @@ namespace Patcher.Source_files
                     return;
                 }
                 // Errors also leave the downloader paused on the same file. Resume retries it,
-                // keeping the partial data.
+                // keeping the partial data. A pause requested just before the error is settled by
+                // it, so Resume stays available.
                 if (e.Error != null || e.Cancelled)
                 {
-                    IsPaused = true;
+                    pauseRequested = false; IsPaused = true;
                     Common.ChangeStatus("PAUSED");
                     MessageBox.Show(Texts.GetText("DOWNLOADERROR", currentFile.RelativeName,
                         e.Error == null ? "Megszakítva" : Common.GetDetailedExceptionMessage(e.Error)) + "\n\nA részleges letöltés megmaradt. A folytatás gombbal újrapróbálható.", "Patcher");
@@ -149,7 +155,7 @@ namespace Patcher.Source_files
                     // Reached only when ResumeDownload returned, meaning the hash matched. If the
                     // swap fails, the downloader pauses without moving to the next file.
                     try { ReplaceDownloadedFile(currentFile.FullName + ".download", currentFile.FullName); }
-                    catch (Exception ex) { IsPaused = true; Common.ChangeStatus("PAUSED"); MessageBox.Show(ex.Message, "Patcher"); return; }
+                    catch (Exception ex) { pauseRequested = false; IsPaused = true; Common.ChangeStatus("PAUSED"); MessageBox.Show(ex.Message, "Patcher"); return; }
                     TryDelete(currentFile.FullName + ".download.sha256");
                     completedDownloadBytes += currentFile.Size;
                     currentIndex++;
@@ -174,6 +180,7 @@ namespace Patcher.Source_files
                 using (new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.Read)) { }
                 File.WriteAllText(meta, expected);
             }
+            resumedBytes = new FileInfo(part).Length;
             // transportAttempt resets after each complete chunk, so only six failures in a row
             // give up. One bad hash restarts the file, and a second one throws.
             int transportAttempt = 0, integrityAttempt = 0;
@@ -187,6 +194,7 @@ namespace Patcher.Source_files
                     if (string.Equals(Common.ComputeSha256(part), file.Sha256, StringComparison.OrdinalIgnoreCase)) return;
                     if (++integrityAttempt > 1) throw new InvalidDataException("SHA-256 ellenőrzési hiba: " + file.RelativeName);
                     using (new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.Read)) { }
+                    resumedBytes = 0;
                     continue;
                 }
                 var req = (HttpWebRequest)WebRequest.Create(uri);
@@ -204,7 +212,7 @@ namespace Patcher.Source_files
                     {
                         long write = start, end;
                         if (response.StatusCode == HttpStatusCode.PartialContent) end = ValidateRange(response.Headers["Content-Range"], start, file.Size);
-                        else if (response.StatusCode == HttpStatusCode.OK) { write = 0; end = file.Size - 1; }
+                        else if (response.StatusCode == HttpStatusCode.OK) { write = 0; end = file.Size - 1; resumedBytes = 0; }
                         else throw new WebException("HTTP " + (int)response.StatusCode);
                         using (var input = response.GetResponseStream())
                         using (var output = new FileStream(part, write == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.Read))
