@@ -19,8 +19,8 @@ namespace Patcher.Source_files
         static int currentIndex;
         static long completedDownloadBytes;
         /// <summary>
-        /// The length the partial file had when ResumeDownload started on it, so the speed counts
-        /// only the bytes of this session.
+        /// The length the partial file had when ResumeDownload started on it, or 0 once the file
+        /// starts over, so the speed counts only the bytes of this session.
         /// </summary>
         static long resumedBytes;
         static BackgroundWorker worker;
@@ -141,8 +141,8 @@ namespace Patcher.Source_files
                     return;
                 }
                 // Errors also leave the downloader paused on the same file. Resume retries it,
-                // keeping the partial data. A pause requested just before the error is settled by
-                // it, so Resume stays available.
+                // keeping the partial data. A pause requested just before the error is cleared too,
+                // so Resume stays available.
                 if (e.Error != null || e.Cancelled)
                 {
                     pauseRequested = false; IsPaused = true;
