@@ -9,7 +9,7 @@
 #   patch-server.sh stop                           end nginx by its pid
 set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
-globals="$top/002_Patcher/src/Source_files/Globals.cs"
+globals="$top/Patcher/Source_files/Globals.cs"
 host=$(sed -n 's#.*PatchServerURL = "https://\([^/]*\)/.*#\1#p' "$globals")
 list=$(sed -n 's#.*PatchlistName = "\([^"]*\)".*#\1#p' "$globals")
 state=${PATCH_SERVER_DIR:-/tmp/patch-server}
