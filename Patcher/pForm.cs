@@ -88,13 +88,13 @@ namespace Patcher
             Rectangle wa = Screen.FromPoint(Cursor.Position).WorkingArea;
             // Honour the configured width and the 1672x941 geometry, but shrink
             // to fit a small monitor so the window never goes off-screen.
-            float scale = Math.Min(options.WindowWidth / 1672f,
-                                   Math.Min((wa.Width - 24) / 1672f, (wa.Height - 32) / 941f));
+            float scale = Math.Min(options.WindowWidth / (float)HarborTheme.DesignWidth,
+                                   Math.Min((wa.Width - 24) / (float)HarborTheme.DesignWidth, (wa.Height - 32) / (float)HarborTheme.DesignHeight));
             // Take the smallest of the configured width and the space available on screen. For a
             // 1366x728 work area the height limit gives 696/941 ≈ 0.74, so the client area is
             // 1237x696. The 0.35 floor can still let the window exceed a very small screen.
             scale = Math.Max(0.35f, scale);
-            ClientSize = new Size((int)Math.Round(1672f * scale), (int)Math.Round(941f * scale));
+            ClientSize = new Size((int)Math.Round(HarborTheme.DesignWidth * scale), (int)Math.Round(HarborTheme.DesignHeight * scale));
             // The window is centred in the working area of the monitor under the cursor.
             Location = new Point(wa.X + (wa.Width - Width) / 2, wa.Y + (wa.Height - Height) / 2);
             View = new HarborCanvas(this);

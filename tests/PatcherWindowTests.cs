@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Patcher;
+using Patcher.Controls;
 using Patcher.Source_files;
 using Xunit;
 
@@ -129,7 +130,7 @@ public class PatcherWindowTests
             // A click released on an action activates it. (Xvfb has no window manager, so the
             // minimise action cannot be seen to iconify the window here.)
             Rectangle support = form.View.Theme.R("support");
-            var at = new MouseEventArgs(MouseButtons.Left, 1, (support.X + 5) * form.View.Width / 1672, (support.Y + 5) * form.View.Height / 941, 0);
+            var at = new MouseEventArgs(MouseButtons.Left, 1, (support.X + 5) * form.View.Width / HarborTheme.DesignWidth, (support.Y + 5) * form.View.Height / HarborTheme.DesignHeight, 0);
             MouseDown.Invoke(form.View, new object[] { at });
             MouseUp.Invoke(form.View, new object[] { at });
             Assert.Equal("support", form.View.Page);

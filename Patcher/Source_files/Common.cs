@@ -203,7 +203,7 @@ namespace Patcher.Source_files
         public static bool IsGameRunning()
         {
             // GetProcessesByName expects the name without ".exe", hence the extension is stripped.
-            return Process.GetProcessesByName(Path.GetFileNameWithoutExtension("R2 - PriviVex.exe")).Any();
+            return Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Globals.BinaryName)).Any();
         }
 
         public static void ResetPatchState()

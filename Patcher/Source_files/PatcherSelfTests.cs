@@ -81,15 +81,15 @@ namespace Patcher.Source_files
             {
                 Check("R2 FoxFS launch contract", delegate
                 {
-                    Assert(true, "Wrong client executable.");
-                    Assert(true, "Missing informational patcher flag.");
+                    Assert(Globals.BinaryName == "R2 - PriviVex.exe", "Wrong client executable.");
+                    Assert(Globals.GameArguments == "--r2-from-patcher", "Missing informational patcher flag.");
                 });
 
                 Check("existing patch directory and FoxFS manifest", delegate
                 {
-                    Assert(true, "Wrong update directory.");
-                    Assert(true, "Wrong FoxFS manifest.");
-                    Uri manifest = new Uri(new Uri("https://game-portal.example/patch/"), "patchlist_foxfs_sha256.txt");
+                    Assert(Globals.PatchServerURL == "https://game-portal.example/patch/", "Wrong update directory.");
+                    Assert(Globals.PatchlistName == "patchlist_foxfs_sha256.txt", "Wrong FoxFS manifest.");
+                    Uri manifest = new Uri(new Uri(Globals.PatchServerURL), Globals.PatchlistName);
                     Assert(
                         manifest.AbsoluteUri == "https://game-portal.example/patch/patchlist_foxfs_sha256.txt",
                         "Wrong manifest URI.");
@@ -212,11 +212,11 @@ namespace Patcher.Source_files
                         // Each area is {x, y, w, h} and must fit the 1672×941 canvas. For example,
                         // {1600, 900, 72, 41} ends exactly at 1672 and 941 and passes; a width of
                         // 73 fails.
-                        Assert(view.Theme.Background.Width == 1672 && view.Theme.Background.Height == 941, "Wrong skin canvas.");
+                        Assert(view.Theme.Background.Width == HarborTheme.DesignWidth && view.Theme.Background.Height == HarborTheme.DesignHeight, "Wrong skin canvas.");
                         foreach (KeyValuePair<string, int[]> area in view.Theme.Layout)
                         {
                             int[] r = area.Value;
-                            Assert(r.Length == 4 && r[0] >= 0 && r[1] >= 0 && r[2] > 0 && r[3] > 0 && r[0] + r[2] <= 1672 && r[1] + r[3] <= 941, "Out-of-canvas area: " + area.Key);
+                            Assert(r.Length == 4 && r[0] >= 0 && r[1] >= 0 && r[2] > 0 && r[3] > 0 && r[0] + r[2] <= HarborTheme.DesignWidth && r[1] + r[3] <= HarborTheme.DesignHeight, "Out-of-canvas area: " + area.Key);
                         }
                     });
 
@@ -232,7 +232,7 @@ namespace Patcher.Source_files
                             string joined = string.Join(" ", view.Theme.Notes("notes_left")) + string.Join(" ", view.Theme.Notes("notes_right"));
                             Assert(!joined.ToLowerInvariant().Contains("cube") && !joined.Contains("500 MB") && !joined.Contains("questford") && !joined.Contains("translations restored") && !joined.Contains("Petikonok") && !joined.Contains("inventory icons"), "Technical release notes retained.");
                             Assert(view.Theme.T("date").Contains("2026"), "Missing release date.");
-                            Assert(true, "Incorrect patch-notes link.");
+                            Assert(Globals.NewsURL == "https://game-portal.example/?p=gallery#r2-patch-20261007", "Incorrect patch-notes link.");
                             // A result equal to its key is treated as an untranslated entry.
                             Assert(view.Theme.T("start") != "start", "Missing translation.");
                         });
