@@ -138,8 +138,8 @@ internal class R2Config : Form {
 
         FlowLayoutPanel perf1=Column(p2,24,385),perf2=Column(p2,421,385);
         worldGamma=GammaNumber(ini,"WorldGammaPercent");uiGamma=GammaNumber(ini,"UIGammaPercent");Field(perf1,"Játékvilág gamma","Game world gamma",worldGamma,"Táj, karakterek és mobok. 1,00: semleges; kisebb: sötétebb. Újraindítás szükséges.","Terrain, characters and mobs. 1.00: neutral; lower: darker. Restart required.");Field(perf2,"Ablakok / UI gamma","Windows / UI gamma",uiGamma,"Leltár, ablakok és szövegek. 1,00: semleges; kisebb: sötétebb. Újraindítás szükséges.","Inventory, windows and text. 1.00: neutral; lower: darker. Restart required.");
-        string neutralHu="Játékvilág: semleges 1,00",neutralEn="World: neutral 1.00";Button neutralGamma=Button(neutralHu,neutralEn,delegate{worldGamma.Value=1.00M;});neutralGamma.Width=350;perf1.Controls.Add(neutralGamma);
-        string neutralUiHu="Ablakok: semleges 1,00",neutralUiEn="UI: neutral 1.00";Button neutralUi=Button(neutralUiHu,neutralUiEn,delegate{uiGamma.Value=1.00M;});neutralUi.Width=350;perf2.Controls.Add(neutralUi);
+        Button neutralGamma=Button("Játékvilág: semleges 1,00","World: neutral 1.00",delegate{worldGamma.Value=1.00M;});neutralGamma.Width=350;perf1.Controls.Add(neutralGamma);
+        Button neutralUi=Button("Ablakok: semleges 1,00","UI: neutral 1.00",delegate{uiGamma.Value=1.00M;});neutralUi.Width=350;perf2.Controls.Add(neutralUi);
         AddGraphic(perf1,"GRAPHICS_LEVEL","Renderelés","Renderer",new[]{"Klasszikus / Classic","Modern / Medium","Teljes modern / Ultra"},2,"Az Ultra a víz- és talajtükröződéseket is engedélyezi.","Ultra also enables water and ground reflections.");
         AddGraphic(perf1,"SHADOW_QUALITY_LEVEL","Árnyékok felbontása","Shadow resolution",new[]{"Alacsony / Low","Közepes / Medium","Magas / High","Ultra"},3,"A modern árnyéktérképek valódi részletessége.","Actual resolution of the modern shadow maps.");
         AddGraphic(perf1,"SHADOW_DETAILS","Árnyékrészletek","Shadow detail",new[]{"Alap / Basic","Ki / Off","Magas / High","Minden / All"},3,"A növényzet és a környezet árnyékainak köre.","Controls vegetation and environment shadow detail.");
@@ -150,7 +150,7 @@ internal class R2Config : Form {
         AddGraphic(perf2,"SPECULAR","Felületi csillogás","Specular lighting",new[]{"Be / On","Ki / Off"},0,"A fények felületi visszaverődése.","Surface highlights from scene lighting.");
         sharpness=Number("SHARPNESS",2,0,2);specular=Number("SPECULAR_POWER",1,0,1);Field(perf2,"Élesítés erőssége","Sharpening strength",sharpness,"0–2. A túl magas érték erős kontúrokat okozhat.","0–2. Excessive sharpening can create visible halos.");Field(perf2,"Csillogás erőssége","Specular strength",specular,"0–1. Finomhangolás a természetesebb megjelenéshez.","0–1. Fine-tune for a more natural surface appearance.");
         AddGraphic(perf2,"RAIN_LEVEL","Időjárás","Weather intensity",new[]{"0","1","2","3","4"},0,"A pálya időjárásának intenzitása; nem mindenhol látszik.","Map weather intensity; only visible on supported maps.");
-        string natural="Természetes tónusok",naturalEn="Natural tones";Button naturalButton=Button(natural,naturalEn,delegate{graphics["GRAPHICS_LEVEL"].SelectedIndex=2;graphics["SPECULAR"].SelectedIndex=0;sharpness.Value=.8M;specular.Value=.8M;worldGamma.Value=uiGamma.Value=1.00M;aniso.SelectedItem="16";});naturalButton.Width=350;perf2.Controls.Add(naturalButton);
+        Button naturalButton=Button("Természetes tónusok","Natural tones",delegate{graphics["GRAPHICS_LEVEL"].SelectedIndex=2;graphics["SPECULAR"].SelectedIndex=0;sharpness.Value=.8M;specular.Value=.8M;worldGamma.Value=uiGamma.Value=1.00M;aniso.SelectedItem="16";});naturalButton.Width=350;perf2.Controls.Add(naturalButton);
         var l1=Column(p3,24,775);l1.Width=775;
         language=Combo(languages.Select(v=>v.Split('|')[0]).ToArray());
         // The locale code is the last space-separated token of loca.cfg, so "1250 hu" gives "hu".
@@ -160,7 +160,7 @@ internal class R2Config : Form {
         // The measurement text comes from syserr.txt in both languages, so it is not retexted:
         // a language switch would otherwise empty it.
         var stats=TextLabel("Legutóbbi kliensmérés","Latest client measurement",15,gold);stats.Width=725;l1.Controls.Add(stats);performance=TextLabel("","",10,ink);translations.Remove(performance);performance.Width=725;performance.Height=190;l1.Controls.Add(performance);
-        string stat="Mérés frissítése",statEn="Refresh measurement";Button refreshStats=Button(stat,statEn,delegate{ReadStats();});refreshStats.Width=250;l1.Controls.Add(refreshStats);
+        Button refreshStats=Button("Mérés frissítése","Refresh measurement",delegate{ReadStats();});refreshStats.Width=250;l1.Controls.Add(refreshStats);
         var note=TextLabel("A konfiguráló nem mér háttérben és nem indít benchmarkot.\nA kliens a syserr.txt fájlba írja a tényleges FPS- és renderadatokat.\nAz effektek összevont rajzolása nem csökkenti a részecskeszámot.","The configurator does not run a background benchmark.\nThe client records real FPS and rendering statistics in syserr.txt.\nBatched rendering does not reduce particle counts.",10,muted);note.Width=725;note.Height=98;note.Margin=new Padding(0,20,0,0);l1.Controls.Add(note);
         // loading is cleared before this call so the chained PopulateRefresh and UpdateSummary
         // run. The preferred size string must use the same " × " separator as the resolution
@@ -206,7 +206,7 @@ internal class R2Config : Form {
     /// </summary>
     private Size MaxWindowClient(DisplayApi.Monitor m){
         var area=WorkArea(m);var frame=SystemInformation.FrameBorderSize;
-        int width=frame.Width*2,height=SystemInformation.FrameBorderSize.Height*2+SystemInformation.CaptionHeight;
+        int width=frame.Width*2,height=frame.Height*2+SystemInformation.CaptionHeight;
         return new Size(Math.Max(800,area.Width-width),Math.Max(600,area.Height-height));
     }
     /// <summary>
@@ -233,7 +233,7 @@ internal class R2Config : Form {
     /// Outside fullscreen the only offered rate is the desktop's. In fullscreen the list holds each
     /// distinct rate reported for the exact selected size.
     /// </summary>
-    private void PopulateRefresh(){if(monitor.SelectedIndex<0)return;loading=true;refresh.Items.Clear();var selected=(DisplayApi.Monitor)monitor.SelectedItem;if(mode.SelectedIndex!=2)refresh.Items.Add(selected.Current.hz.ToString());else if(resolution.SelectedIndex>=0){int[] size=SizeValues();foreach(var hz in selected.Modes.Where(v=>(ulong)v.width==(uint)size[0]&&(ulong)v.height==(uint)size[1]).Select(v=>v.hz).Distinct())refresh.Items.Add(hz.ToString());}
+    private void PopulateRefresh(){if(monitor.SelectedIndex<0)return;loading=true;refresh.Items.Clear();var selected=(DisplayApi.Monitor)monitor.SelectedItem;if(mode.SelectedIndex!=2)refresh.Items.Add(selected.Current.hz.ToString());else if(resolution.SelectedIndex>=0){int[] size=SizeValues();foreach(var hz in selected.Modes.Where(v=>v.width==(uint)size[0]&&v.height==(uint)size[1]).Select(v=>v.hz).Distinct())refresh.Items.Add(hz.ToString());}
         // The saved RefreshRate is tried first, then the desktop rate, then the last item.
         if(refresh.Items.Count>0){refresh.SelectedItem=Store.Int(ini,"RefreshRate",(int)selected.Current.hz).ToString();if(refresh.SelectedIndex<0)refresh.SelectedItem=selected.Current.hz.ToString();if(refresh.SelectedIndex<0)refresh.SelectedIndex=refresh.Items.Count-1;}
         loading=false;UpdateSummary();

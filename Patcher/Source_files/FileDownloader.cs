@@ -124,7 +124,7 @@ namespace Patcher.Source_files
                     Computer.ComputeDownloadSize(currentFile.Size).ToString("0.00") + " MB");
                 Common.UpdateCompleteProgress(Computer.Compute(totalDownloadedBytes));
                 // A zero-length file shows 100% instead of dividing by zero.
-                Common.UpdateCurrentProgress(currentFile.Size == 0 ? 100 : (int)(bytesThisFile * 100 / currentFile.Size), currentSpeed);
+                Common.UpdateCurrentProgress(currentFile.Size == 0 ? 100 : bytesThisFile * 100 / currentFile.Size, currentSpeed);
                 Common.UpdateTransferDetails(totalDownloadedBytes, Globals.FullSize, currentSpeed);
             };
 
